@@ -501,7 +501,14 @@ namespace TradingGridWizard
         private void wizardPageDirectories_Commit_3(object sender, WizardPageConfirmEventArgs e)
         {
             TextBox tbDirectory = FindName("textBoxDirectory") as TextBox;
-            Directory.CreateDirectory(tbDirectory.Text);
+
+            try
+            {
+                Directory.CreateDirectory(tbDirectory.Text);
+            }
+            catch
+            {
+            }
 
             if (Directory.Exists(tbDirectory.Text))
             {
