@@ -558,7 +558,8 @@ namespace TradingGridWizard
                     if (m_strGXSServer.Length > 0)
                     {
                         cbServer.SelectedValuePath = "Content";
-                        cbServer.SelectedValue = m_strGXSServer;
+                        cbServer.SelectedValue = cbServer.Items.Cast<ComboBoxItem>().Select(item => item.Content as String)
+                            .FirstOrDefault(strLabel => strLabel.EndsWith("(" + m_strGXSServer + ")"));
                         tbPassword.Password = "        ";
                         tbVerify.Password = "        ";
                     }
