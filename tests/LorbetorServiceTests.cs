@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -66,6 +67,20 @@ namespace TradingGridWizard.Tests
                 Registry.SetValue("HKEY_LOCAL_MACHINE\\" + strLorbetorKey, "InstallDir", "C:\\Program Files\\Lorbetor-FTP");
                 Assert.Equal("C:\\Program Files\\Lorbetor-FTP", LorbetorService.InstallFolder);
             });
+        }
+
+        // The Install Service page writes the service's script from TradingGridWizard.exe's resource
+        //
+        [Fact]
+        public void WizardHoldsTheServiceScript()
+        {
+            MemoryStream msResource = new MemoryStream();
+            using (Stream stm = typeof(LorbetorService).Assembly.GetManifestResourceStream("TradingGridWizard.gxs_trading_grid.s"))
+            {
+                stm.CopyTo(msResource);
+            }
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gxs_trading_grid.s")), msResource.ToArray());
         }
 
         // Put back Lorbetor-FTP's registry key as it was: its InstallDir, no test setting, no key that wasn't there
