@@ -116,7 +116,7 @@ namespace TradingGridWizard
             // Always close previous connection
             String strCommand = "";
 
-            strCommand = String.Format("FTPLOGON '{0}' /servertype={1} /port={2} /ibm /disable=MDTM /disable=SIZE /disable=FEAT /timeout=120 /trust=all",
+            strCommand = String.Format("FTPLOGON '{0}' /servertype={1} /port={2} /ibm /disable=MDTM /disable=SIZE /disable=FEAT /timeout=120",
                 strServer, m_strGXSServerType, m_strGXSServerPort);
             if ( bCredentialsChanged )
             {
@@ -141,7 +141,7 @@ namespace TradingGridWizard
 
             // Continue with connection to pre-prod system
             //
-            String strCommand = String.Format("FTPLOGON '{0}' /servertype={1} /port={2} /ibm /disable=MDTM /disable=SIZE /disable=FEAT /timeout=120 /trust=all /savehost",
+            String strCommand = String.Format("FTPLOGON '{0}' /servertype={1} /port={2} /ibm /disable=MDTM /disable=SIZE /disable=FEAT /timeout=120 /savehost",
                 m_strGXSServer, m_strGXSServerType, m_strGXSServerPort);
 
             LorbetorService.LorbetorRunCommand("FTPLOGOFF", false);

@@ -40,7 +40,7 @@ SETVAR port = '22'
 ; Log on with the credentials saved with /savehost
 ;
 :poll
-FTPLOGON '%server%' /servertype=%type% /port=%port% /ibm /disable=MDTM /disable=SIZE /disable=FEAT /timeout=120 /trust=all /savehost
+FTPLOGON '%server%' /servertype=%type% /port=%port% /ibm /disable=MDTM /disable=SIZE /disable=FEAT /timeout=120 /savehost
 IFERROR GOTO failed
 
 ; Send each file of the send folder, and remove it once it is sent
