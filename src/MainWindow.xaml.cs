@@ -57,6 +57,8 @@ namespace TradingGridWizard
             String[] arrayAddress = strEDIAddress.Split(':');
             if (arrayAddress.Length != 2)
             {
+                file.Close();
+                File.Delete(strPath);
                 throw new Exception("Unexpected EDI address format.\n\nExpected: xxx:yy");
             }
             file.WriteLine("ISA*00*          *00*          *{0}*{1,-15}*{0}*{1,-15}*{2}*{3}*U*00307*000000179*0*T*^",
@@ -86,7 +88,7 @@ namespace TradingGridWizard
             file.WriteLine("AK9*A*1*1*1");
             file.WriteLine("AK9*A*1*1*1");
             file.WriteLine("AK9*A*1*1*1");
-            file.WriteLine("SE*22*42780001");
+            file.WriteLine("SE*22*42770001");
             file.WriteLine("GE*1*4277");
             file.WriteLine("IEA*1*000000179");
 
