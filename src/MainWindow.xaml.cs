@@ -297,8 +297,6 @@ namespace TradingGridWizard
 
         public MainWindow()
         {
-            String strInstallPath = LorbetorService.InstallFolder;
-
             InitializeComponent();
         }
 
@@ -944,7 +942,6 @@ namespace TradingGridWizard
                     Process p = System.Diagnostics.Process.Start(msInstallPath, msArgs);
                     p.WaitForExit();
 
-                    LorbetorService lorbetorService = new LorbetorService("Lorbetor-FTP");
                     String strInstallPath = LorbetorService.InstallFolder;
                     if (strInstallPath.Length > 0)
                     {
@@ -971,7 +968,6 @@ namespace TradingGridWizard
         {
             string strSource = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            LorbetorService lorbetorService = new LorbetorService("Lorbetor-FTP");
             string strInstallPath = LorbetorService.InstallFolder;
             if (strInstallPath.Length > 0)
             {
