@@ -355,7 +355,7 @@ namespace TradingGridWizard
         {
             m_Wizard = sender as Wizard;
             m_Wizard.WizardStyle = WizardStyle.Wizard97;
-            m_wpProgress = m_Wizard.Pages[0];
+            m_wpProgress = wizardPageProcessing;
             m_wpNext = m_Wizard.Pages.Last();
             m_lblCurrent = FindName("lblProcessing") as Label;
 
@@ -369,7 +369,7 @@ namespace TradingGridWizard
 
             if (LorbetorService.InstallFolder.Length > 0)
             {
-                wpWelcome.NextPage = m_Wizard.Pages[3];
+                wpWelcome.NextPage = wizardPageCredentials;
             }
         }
 
