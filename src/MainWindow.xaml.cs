@@ -42,7 +42,7 @@ namespace TradingGridWizard
         WizardPage m_wpProgress;
         WizardPage m_wpNext;
 
-        // Helper method to create a script file with an EDI interchange. Return path name.
+        // Helper method to create a file with an EDI interchange. Return path name.
         //
         private string CreateGXSFile(String strEDIAddress)
         {
@@ -139,7 +139,7 @@ namespace TradingGridWizard
         {
             // Create EDI interchange file first
             //
-            String strScriptFile = CreateGXSFile(strEDIAddress);
+            String strEDIFile = CreateGXSFile(strEDIAddress);
 
             // Continue with connection to pre-prod system
             //
@@ -153,8 +153,8 @@ namespace TradingGridWizard
             LorbetorReportCommand("FTPCD 'send'");
             LorbetorReportCommand("FTPCMD 'site parm='");
             LorbetorReportCommand("FTPCMD 'site STANDARD=EDI'");
-            LorbetorReportCommand("SENDFILE '" + strScriptFile + "' /nostatus");
-            File.Delete(strScriptFile);
+            LorbetorReportCommand("SENDFILE '" + strEDIFile + "' /nostatus");
+            File.Delete(strEDIFile);
 
             LorbetorReportCommand("FTPPWD");
 
